@@ -195,9 +195,10 @@ namespace Connect.Client.QueryParser
                 return;
             }
 
-            // Only a following term gets the default AND here; a following "(" is parsed without
-            // one.
-            if (m_currentToken.TokenType == Token.Type.Term)
+            // Term or group directly after a group means no operator was written, so the default
+            // AND is wrapped around the current tree first.
+            if (m_currentToken.TokenType == Token.Type.Term ||
+                m_currentToken.TokenType == Token.Type.LeftParenthesis)
             {
                 AddDefaultOperator(ref node);
             }
