@@ -1,6 +1,7 @@
 using System;
 using Connect;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Connect.Client.QueryParser
 {
@@ -107,14 +108,14 @@ namespace Connect.Client.QueryParser
                 return false;
 
 
-            // Sub-queries are compared only through the summed hash code, not node by node. Trees
-            // with the same totals in a different order compare equal, for example (a OR b) and (b
-            // OR a).
+            // Sub-queries are compared node by node in any order, so (a OR b) and (b OR a) compare
+            // equal.
             if (!Object.Equals(this.Term, other.Term) ||
                 !this.Operator.Equals(other.Operator) ||
                 !this.Type.Equals(other.Type) ||
                 Queries.Count != other.Queries.Count ||
-                (this.HasSubQueries && this.GetHashCode() != other.GetHashCode()))
+                !this.Queries.All(other.Queries.Contains) ||
+                !other.Queries.All(this.Queries.Contains))
                 return false;
 
             return true;
@@ -141,7 +142,8 @@ namespace Connect.Client.QueryParser
                 !this.Operator.Equals(other.Operator) ||
                 !this.Type.Equals(other.Type) ||
                 Queries.Count != other.Queries.Count ||
-                (this.HasSubQueries && this.GetHashCode() != other.GetHashCode()))
+                !this.Queries.All(other.Queries.Contains) ||
+                !other.Queries.All(this.Queries.Contains))
                 return false;
 
             return true;

@@ -56,15 +56,23 @@ namespace Connect.Client.QueryParser
                     AnalyzeTermToken(ref m_syntaxTree);
                     break;
                 case Token.Type.BooleanOperator:
-                    throw new ParseException(Resource.AnalyzeBooleanOperatorError);
+                    throw new ParseException(String.Format(Resource.AnalyzeBooleanOperatorError,
+                        m_currentToken.Text));
                 case Token.Type.LeftParenthesis:
                     AnalyzeLPToken(ref m_syntaxTree);
                     break;
                 case Token.Type.RightParenthesis:
-                    throw new ParseException(Resource.AnalyzeRightParenthesisError);
+                    throw new ParseException(String.Format(Resource.AnalyzeRightParenthesisError,
+                        m_currentToken.Text));
                 default:
                     throw new ParseException(String.Format(Resource.AnalyzeDefaultError,
                         m_currentToken.Text));
+            }
+
+            // A group still open at the end of the query has no right parenthesis.
+            if (m_stack.Count > 0)
+            {
+                throw new ParseException(Resource.SyntaxError);
             }
 
             return m_syntaxTree;
@@ -137,8 +145,8 @@ namespace Connect.Client.QueryParser
 
             m_currentToken = m_tokenStream.Next();
 
-            // A query ending in "(" leaves the saved tree on the stack and returns with the group
-            // empty; no error is raised.
+            // A query ending in "(" leaves the saved tree on the stack, and Analyze raises the
+            // error.
             if (m_currentToken == null)
             {
                 return;
@@ -153,9 +161,11 @@ namespace Connect.Client.QueryParser
                     AnalyzeLPToken(ref node);
                     break;
                 case Token.Type.BooleanOperator:
-                    throw new ParseException(Resource.AnalyzeLPTokenBooleanOperatorError);
+                    throw new ParseException(String.Format(Resource.AnalyzeLPTokenBooleanOperatorError,
+                        m_currentToken.Text));
                 case Token.Type.RightParenthesis:
-                    throw new ParseException(Resource.AnalyzeLPTokenRightParenthesisError);
+                    throw new ParseException(String.Format(Resource.AnalyzeLPTokenRightParenthesisError,
+                        m_currentToken.Text));
                 default:
                     throw new ParseException(String.Format(Resource.AnalyzeDefaultError,
                         m_currentToken.Text));
@@ -169,7 +179,8 @@ namespace Connect.Client.QueryParser
             // A right parenthesis with nothing pushed has no matching left parenthesis.
             if (m_stack.Count == 0)
             {
-                throw new ParseException(Resource.AnalyzeRPTokenError);
+                throw new ParseException(String.Format(Resource.AnalyzeRPTokenError,
+                    m_currentToken.Text));
             }
 
             SyntaxTreeNode temp = m_stack.Pop();
@@ -234,10 +245,10 @@ namespace Connect.Client.QueryParser
             node = newNode;
 
             m_currentToken = m_tokenStream.Next();
-            // A trailing operator leaves a node with an empty Right and returns without error.
+            // A trailing operator would leave a node with an empty Right, so it is an error.
             if (m_currentToken == null)
             {
-                return;
+                throw new ParseException(Resource.SyntaxError);
             }
 
             switch (m_currentToken.TokenType)
@@ -249,9 +260,11 @@ namespace Connect.Client.QueryParser
                     AnalyzeLPToken(ref node);
                     break;
                 case Token.Type.BooleanOperator:
-                    throw new ParseException(Resource.AnalyzeOpTokenBooleanOperatorError);
+                    throw new ParseException(String.Format(Resource.AnalyzeOpTokenBooleanOperatorError,
+                        m_currentToken.Text));
                 case Token.Type.RightParenthesis:
-                    throw new ParseException(Resource.AnalyzeOpTokenRightParenthesisError);
+                    throw new ParseException(String.Format(Resource.AnalyzeOpTokenRightParenthesisError,
+                        m_currentToken.Text));
                 default:
                     throw new ParseException(String.Format(Resource.AnalyzeDefaultError,
                        m_currentToken.Text));

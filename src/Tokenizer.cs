@@ -26,9 +26,9 @@ namespace Connect.Client.QueryParser
             StringBuilder firstExpansion = new StringBuilder();
             for (int i = 0; i < split.Length; i = i + 2)
             {
-                // The last even piece gets no quote pair, so an unclosed quote drops its trailing
-                // text from the rewritten query.
-                if ((i + 2) < split.Length)
+                // Every even piece followed by quoted text gets a quote pair; an unclosed quote
+                // thus keeps its trailing text, closed at the end of the query.
+                if ((i + 1) < split.Length)
                 {
                     firstExpansion.AppendFormat("{0}\"\"", split[i]);
                 }
@@ -208,12 +208,10 @@ namespace Connect.Client.QueryParser
                 // Check whether the character is a wildcard
                 if ('*' == queryChar)
                 {
-                    // A "*" ends a token in progress and is kept in it; stepping back then returns
-                    // the same "*" again on the next call as a token of its own.
+                    // A "*" ends a token in progress and is kept in it.
                     if (startPos > 0)
                     {
                         sb.Append(queryChar);
-                        --m_index;
                         break;
                     }
 

@@ -49,6 +49,7 @@ namespace QueryParserTests
         [InlineData("a (b OR c)", "AND('*' Contains 'a', OR('*' Contains 'b', '*' Contains 'c'))")]
         [InlineData("(a OR b) (c OR d)", "AND(OR('*' Contains 'a', '*' Contains 'b'), OR('*' Contains 'c', '*' Contains 'd'))")]
         [InlineData("(a) b", "AND('*' Contains 'a', '*' Contains 'b')")]
+        [InlineData("foo* bar", "AND('*' Contains 'foo*', '*' Contains 'bar')")]
         public void TermsAndBooleanStructure(string text, string expected)
         {
             Assert.Equal(expected, Parse(text));
@@ -69,6 +70,7 @@ namespace QueryParserTests
         [InlineData("count:>5", "'count' GreaterThan '5'")]
         [InlineData("count: <= 5", "'count' LessThanOrEqual '5'")]
         [InlineData("title:\"NOT a + b\"", "'title' Equal 'NOT a + b'")]
+        [InlineData("x \"b c", "AND('*' Contains 'x', '*' Equal 'b c')")]
         public void FieldTerms(string text, string expected)
         {
             Assert.Equal(expected, Parse(text));
@@ -142,14 +144,15 @@ namespace QueryParserTests
 
         public static TheoryData<string, string> Errors = new TheoryData<string, string>
         {
-            { "AND a", Resource.AnalyzeBooleanOperatorError },
-            { ") a", Resource.AnalyzeRightParenthesisError },
-            { "a )", Resource.AnalyzeRPTokenError },
-            { "(a) )", Resource.AnalyzeRPTokenError },
-            { "a (OR b)", Resource.AnalyzeLPTokenBooleanOperatorError },
-            { "a ()", Resource.AnalyzeLPTokenRightParenthesisError },
-            { "a AND OR b", Resource.AnalyzeOpTokenBooleanOperatorError },
-            { "(a AND)", Resource.AnalyzeOpTokenRightParenthesisError },
+            { "AND a", string.Format(Resource.AnalyzeBooleanOperatorError, "AND") },
+            { ") a", string.Format(Resource.AnalyzeRightParenthesisError, ")") },
+            { "a )", string.Format(Resource.AnalyzeRPTokenError, ")") },
+            { "(a) )", string.Format(Resource.AnalyzeRPTokenError, ")") },
+            { "a (OR b)", string.Format(Resource.AnalyzeLPTokenBooleanOperatorError, "OR") },
+            { "a ()", string.Format(Resource.AnalyzeLPTokenRightParenthesisError, ")") },
+            { "a AND OR b", string.Format(Resource.AnalyzeOpTokenBooleanOperatorError, "OR") },
+            { "(a AND)", string.Format(Resource.AnalyzeOpTokenRightParenthesisError, ")") },
+            { "a AND (b", Resource.SyntaxError },
         };
 
         [Theory]
@@ -181,6 +184,7 @@ namespace QueryParserTests
             Assert.False(query.Equals(parser.Parse("a AND b")));
             Assert.False(query.Equals((object)parser.Parse("a OR c")));
             Assert.False(query.Equals(null));
+            Assert.False(parser.Parse("(a AND b) OR (c AND d)").Equals(parser.Parse("(a AND c) OR (b AND d)")));
 
             Term term = new Term("-author", Term.Operators.Equal, "x");
             Assert.Equal("NOT: 'author' Equal 'x'", term.ToString());
