@@ -156,12 +156,12 @@ namespace Connect.Client.QueryParser
         public override int GetHashCode()
         {
             int hashCode = 0;
-            RecursivlyGetHashCode(this, ref hashCode);
+            RecursivelyGetHashCode(this, ref hashCode);
 
             return hashCode;
         }
 
-        private void RecursivlyGetHashCode(Query q, ref int hashCode)
+        private void RecursivelyGetHashCode(Query q, ref int hashCode)
         {
             // Node hashes are added with no weight for position, so the result does not depend on
             // child order. Integer addition wraps on overflow unless the build checks arithmetic.
@@ -174,7 +174,7 @@ namespace Connect.Client.QueryParser
 
             if(q.HasSubQueries)
             foreach(Query subQuery in q.Queries)
-                RecursivlyGetHashCode(subQuery, ref hashCode);
+                RecursivelyGetHashCode(subQuery, ref hashCode);
                 
         }
 

@@ -12,7 +12,7 @@ namespace Connect.Client.QueryParser
     /// </summary>
     public sealed class QueryParser
     {
-        delegate Query TermTokenHanlder(string name, string value);
+        delegate Query TermTokenHandler(string name, string value);
         public static readonly string DefaultPropertyName = "*";
 
         public Query Parse(string query)
@@ -78,7 +78,7 @@ namespace Connect.Client.QueryParser
             // Order matters: the first handler that returns a non-null query wins.
             // DefaultTermTokenHandler accepts every value, so it must stay last, and the date
             // handler must come before the numeric range handlers.
-            List<TermTokenHanlder> handlers = new List<TermTokenHanlder>()
+            List<TermTokenHandler> handlers = new List<TermTokenHandler>()
             {
                 EmptyBracesHandler,
                 UnitExpressionHandler,
@@ -88,7 +88,7 @@ namespace Connect.Client.QueryParser
                 DefaultTermTokenHandler
             };
 
-            foreach (TermTokenHanlder handler in handlers)
+            foreach (TermTokenHandler handler in handlers)
             {
                 result = handler(name, value);
                 if (result != null) { return result; }

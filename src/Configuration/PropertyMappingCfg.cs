@@ -97,11 +97,11 @@ namespace Connect.Client.QueryParser.Configuration
 
     internal static class PropertyMappingCfgUtil
     {
-        static Dictionary<string, PropertyMapping> s_propToProperyMapping;
+        static Dictionary<string, PropertyMapping> s_propToPropertyMapping;
 
         static PropertyMappingCfgUtil()
         {
-            s_propToProperyMapping = new Dictionary<string, PropertyMapping>();
+            s_propToPropertyMapping = new Dictionary<string, PropertyMapping>();
 
             PropertyMappingCfg propertyMappingCfg = null;
             // Get Config
@@ -120,14 +120,14 @@ namespace Connect.Client.QueryParser.Configuration
                     list.Add(substitute.Name);
                 }
                 
-                s_propToProperyMapping.Add(mapping.Name.ToUpperInvariant(), new PropertyMapping { Name = mapping.Name, SubstituteList = list.AsReadOnly() });
+                s_propToPropertyMapping.Add(mapping.Name.ToUpperInvariant(), new PropertyMapping { Name = mapping.Name, SubstituteList = list.AsReadOnly() });
             }
         }
 
         internal static PropertyMapping GetPropertyMapping(string propertyName)
         {
-            if (s_propToProperyMapping.ContainsKey(propertyName.ToUpperInvariant()))
-                return s_propToProperyMapping[propertyName.ToUpperInvariant()];
+            if (s_propToPropertyMapping.ContainsKey(propertyName.ToUpperInvariant()))
+                return s_propToPropertyMapping[propertyName.ToUpperInvariant()];
 
             return null;
         }
