@@ -30,16 +30,16 @@ namespace Connect.Client.QueryParser
             // 23:59:59 today, so the past7days range covers eight calendar days.
             switch (relativeDate)
             {
-                case "past24hours":
+                case RelativeDate.Past24Hours:
                     endDate = DateTime.Now;
                     startDate = endDate.Subtract(TimeSpan.FromHours(24));
                     break;
-                case "past48hours":
+                case RelativeDate.Past48Hours:
                     endDate = DateTime.Now;
                     startDate = endDate.Subtract(TimeSpan.FromHours(48));
 
                     break;
-                case "past7days":
+                case RelativeDate.Past7Days:
                     endDate = DateTime.Today.Date;
                     startDate = endDate.Subtract(TimeSpan.FromDays(7)).Date;
 
@@ -49,7 +49,7 @@ namespace Connect.Client.QueryParser
                     endDate = endDate.AddMinutes(59);
                     endDate = endDate.AddSeconds(59);
                     break;
-                case "past30days":
+                case RelativeDate.Past30Days:
                     endDate = DateTime.Today.Date;
                     startDate = endDate.Subtract(TimeSpan.FromDays(30)).Date;
 
