@@ -492,8 +492,6 @@ namespace Connect.Client.QueryParser
 
         private static Query DefaultTermTokenHandler(string propName, string value)
         {
-            Query result = null;
-
             Term.Operators op;
             string v;
             GetOperatorAndValue(value, out op, out v);
@@ -506,9 +504,7 @@ namespace Connect.Client.QueryParser
 
             v = v.Replace("\"", string.Empty);
 
-            result = new Query(new Term(propName, op, v)).ToMappedQuery(); ;
-
-            return result;
+            return new Query(new Term(propName, op, v)).ToMappedQuery();
         }
 
         private static void GetOperatorAndValue(string opAndValue, out Term.Operators op, out string value)

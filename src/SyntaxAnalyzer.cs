@@ -25,8 +25,7 @@ namespace Connect.Client.QueryParser
         {
             if (null == tokenStream)
             {
-                String exceptionMessage = Resource.SyntaxAnalyzerError;
-                throw new ParseException(exceptionMessage);
+                throw new ParseException(Resource.SyntaxAnalyzerError);
             }
             m_tokenStream = tokenStream;
             m_stack = new Stack<SyntaxTreeNode>();
